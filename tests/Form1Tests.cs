@@ -19,9 +19,9 @@ namespace MS852W_GenerateSettings.Tests
             return (T)form.Controls.Find(name, true)[0];
         }
 
-        static void Run(Form form, string handler)
+        static void Run(Form form, string handler, EventArgs args = null)
         {
-            form.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
+            form.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, args ?? EventArgs.Empty });
         }
 
         static IEnumerable<Control> All(Control parent)
@@ -318,8 +318,7 @@ namespace MS852W_GenerateSettings.Tests
                 using (Graphics graphics = Graphics.FromImage(page))
                 {
                     graphics.Clear(Color.White);
-                    MethodInfo printPage = typeof(Form1).GetMethod("myPrintDocument_PrintPage", BindingFlags.Instance | BindingFlags.NonPublic);
-                    printPage.Invoke(form, new object[] { null, new PrintPageEventArgs(graphics, Rectangle.Empty, Rectangle.Empty, settings) });
+                    Run(form, "myPrintDocument_PrintPage", new PrintPageEventArgs(graphics, Rectangle.Empty, Rectangle.Empty, settings));
                 }
 
                 int top = 20;
