@@ -144,6 +144,11 @@ namespace MS852W_GenerateSettings
                 }
                 if(preambleCharArray[i].Equals('\\'))
                 {
+                    if(i + 2 >= preambleCharArray.Length || !Uri.IsHexDigit(preambleCharArray[i + 1]) || !Uri.IsHexDigit(preambleCharArray[i + 2]))
+                    {
+                        MessageBox.Show("Preamble field invalid!");
+                        return false;
+                    }
                     ++i;
                     byteString = new string(preambleCharArray, i, 2);
                     ++i;
@@ -170,6 +175,11 @@ namespace MS852W_GenerateSettings
                 }
                 if (postambleCharArray[i].Equals('\\'))
                 {
+                    if (i + 2 >= postambleCharArray.Length || !Uri.IsHexDigit(postambleCharArray[i + 1]) || !Uri.IsHexDigit(postambleCharArray[i + 2]))
+                    {
+                        MessageBox.Show("Postamble field invalid!");
+                        return false;
+                    }
                     ++i;
                     string postambleByteString = new string(postambleCharArray, i, 2);
                     ++i;
@@ -193,12 +203,12 @@ namespace MS852W_GenerateSettings
 
                     // Each field holds one byte: a single character, or a backslash followed by
                     // two hex digits.
-                    if(findCharArray[0].Equals('\\') && findCharArray.Length > 3 || !(findCharArray[0].Equals('\\')) && findCharArray.Length > 1)
+                    if(findCharArray[0].Equals('\\') && (findCharArray.Length != 3 || !Uri.IsHexDigit(findCharArray[1]) || !Uri.IsHexDigit(findCharArray[2])) || !(findCharArray[0].Equals('\\')) && findCharArray.Length > 1)
                     {
                         MessageBox.Show("Find field invalid!");
                         return false;
                     }
-                    if(replaceCharArray[0].Equals('\\') && replaceCharArray.Length > 3 || !(replaceCharArray[0].Equals('\\')) && replaceCharArray.Length > 1)
+                    if(replaceCharArray[0].Equals('\\') && (replaceCharArray.Length != 3 || !Uri.IsHexDigit(replaceCharArray[1]) || !Uri.IsHexDigit(replaceCharArray[2])) || !(replaceCharArray[0].Equals('\\')) && replaceCharArray.Length > 1)
                     {
                         MessageBox.Show("Replace field invalid!");
                         return false;
@@ -255,7 +265,15 @@ namespace MS852W_GenerateSettings
                 settingStringTextBox.Text = string.Empty;
                 // Old codes are removed first so the panel holds only the current set, which is
                 // what printing draws.
+                Control[] oldCodes = new Control[CodePanel.Controls.Count];
+                CodePanel.Controls.CopyTo(oldCodes, 0);
                 CodePanel.Controls.Clear();
+                foreach (Control oldCode in oldCodes)
+                {
+                    if (oldCode is PictureBox && ((PictureBox)oldCode).Image != null)
+                        ((PictureBox)oldCode).Image.Dispose();
+                    oldCode.Dispose();
+                }
                 if (QRCodeRadioButton.Checked)
                 {
                     PictureBox qrcodePict = new PictureBox();
@@ -593,6 +611,7 @@ namespace MS852W_GenerateSettings
                                        printableArea.Top,
                                        printableArea.Width,
                                        ratio * printableArea.Width);
+            bmp.Dispose();
         }
         #endregion Printing
 
