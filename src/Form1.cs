@@ -137,7 +137,7 @@ namespace MS852W_GenerateSettings
             {
                 // Checked before each write, so exactly 16 bytes fit and the 17th fails the whole
                 // scan.
-                if(count >= 10+10)
+                if(count >= 20)
                 {
                     MessageBox.Show("Preamble Length Overflow!");
                     return false;
@@ -164,11 +164,11 @@ namespace MS852W_GenerateSettings
 
             // Postamble always starts at offset 20, whatever the preamble length, and holds up to
             // 16 bytes through offset 35.
-            count = (10 + 10);
+            count = 20;
             char[] postambleCharArray = postambleTextBox.Text.ToCharArray();
             for (int i = 0; i < postambleCharArray.Length; ++i)
             {
-                if (count >= (10 + 10 + 16))
+                if (count >= 36)
                 {
                     MessageBox.Show("Postamble Length Overflow!");
                     return false;
@@ -197,7 +197,7 @@ namespace MS852W_GenerateSettings
             {
                 if(!(string.IsNullOrEmpty(findTextBox.Text)) && !(string.IsNullOrEmpty(replaceTextBox.Text)))
                 {
-                    count = (10 + 10 + 16);
+                    count = 36;
                     char[] findCharArray = findTextBox.Text.ToCharArray();
                     char[] replaceCharArray = replaceTextBox.Text.ToCharArray();
 
@@ -498,7 +498,7 @@ namespace MS852W_GenerateSettings
                             StringBuilder sb = new StringBuilder();
                             // Every stored byte comes back as a "\XX" escape. 0xFF marks an empty
                             // slot, so it is skipped here.
-                            while (count < 10+10)
+                            while (count < 20)
                             {
                                 if (settingFile[count].Equals((byte)0xFF))
                                 {
@@ -509,7 +509,7 @@ namespace MS852W_GenerateSettings
                                 sb.Append(settingFile[count++].ToString("X2"));
                             }
                             StringBuilder sb2 = new StringBuilder();
-                            while (count < (10 + 10 + 16))
+                            while (count < 36)
                             {
                                 if (settingFile[count].Equals((byte)0xFF))
                                 {
