@@ -312,11 +312,11 @@ namespace MS852W_GenerateSettings
                     int lineHeight = 30;
                     int lineSpace = 10;
                     int yMarginPos = 2;
-                    int yPos = 13;
+                    int labelHeight = 13;
 
                     // Chunks start at even offsets at least four apart, so 38 bytes yield at most
                     // 10 of them.
-                    string[] stringArray = new string[20];
+                    string[] chunkCodes = new string[20];
                     int arrayCounter = 0;
 
                     StringBuilder sb;
@@ -350,14 +350,14 @@ namespace MS852W_GenerateSettings
                                     sb.Append("00");
                                 }
                             }
-                            stringArray[arrayCounter++] = sb.ToString();
+                            chunkCodes[arrayCounter++] = sb.ToString();
                         }
                     }
 
                     Label settingCodeLabel = new Label();
                     settingCodeLabel.AutoSize = true;
                     settingCodeLabel.Location = new System.Drawing.Point(2, yMarginPos);
-                    settingCodeLabel.Size = new System.Drawing.Size(58, yPos);
+                    settingCodeLabel.Size = new System.Drawing.Size(58, labelHeight);
                     // The Code 128 sequence is this header, then the changed chunks, then the
                     // checksum code. Label/picture pairs are added to the panel in that order, and
                     // printing follows it.
@@ -369,7 +369,7 @@ namespace MS852W_GenerateSettings
                     PictureBox settingCodePicture = new PictureBox();
                     // The += inside the argument moves yMarginPos: each picture sits 13 px below
                     // its label, and the next label sits 40 px below that picture.
-                    settingCodePicture.Location = new System.Drawing.Point(2, yMarginPos += yPos);
+                    settingCodePicture.Location = new System.Drawing.Point(2, yMarginPos += labelHeight);
                     settingCodePicture.Size = new System.Drawing.Size(200, lineHeight);
                     Image img = Code128Rendering.MakeBarcodeImage(settingCodeLabel.Text, 1, true);
                     settingCodePicture.Image = img;
@@ -380,16 +380,16 @@ namespace MS852W_GenerateSettings
                         Label funcCodeLabel = new Label();
                         funcCodeLabel.AutoSize = true;
                         funcCodeLabel.Location = new System.Drawing.Point(2, yMarginPos += (lineHeight + lineSpace));
-                        funcCodeLabel.Size = new System.Drawing.Size(58, yPos);
-                        funcCodeLabel.Text = stringArray[i];
+                        funcCodeLabel.Size = new System.Drawing.Size(58, labelHeight);
+                        funcCodeLabel.Text = chunkCodes[i];
                         CodePanel.Controls.Add(funcCodeLabel);
                         settingStringTextBox.AppendText(funcCodeLabel.Text);
                         settingStringTextBox.AppendText("\n");
 
                         PictureBox funcCodePicture = new PictureBox();
-                        funcCodePicture.Location = new System.Drawing.Point(2, yMarginPos += yPos);
+                        funcCodePicture.Location = new System.Drawing.Point(2, yMarginPos += labelHeight);
                         funcCodePicture.Size = new System.Drawing.Size(200, lineHeight);
-                        img = Code128Rendering.MakeBarcodeImage(stringArray[i], 1, true);
+                        img = Code128Rendering.MakeBarcodeImage(chunkCodes[i], 1, true);
                         funcCodePicture.Image = img;
                         CodePanel.Controls.Add(funcCodePicture);
                     }
@@ -404,22 +404,22 @@ namespace MS852W_GenerateSettings
                     // largest sum, 38 × 255 = 9690, fits in 16 bits.
                     checksum = ~checksum+1;
 
-                    StringBuilder sb2 = new StringBuilder();
-                    sb2.Append("//lms852wx");
+                    StringBuilder checksumBuilder = new StringBuilder();
+                    checksumBuilder.Append("//lms852wx");
                     // High byte first, in lowercase like the chunk codes.
-                    sb2.Append(((byte)(checksum >> 8)).ToString("x2"));
-                    sb2.Append(((byte)(checksum)).ToString("x2"));
+                    checksumBuilder.Append(((byte)(checksum >> 8)).ToString("x2"));
+                    checksumBuilder.Append(((byte)(checksum)).ToString("x2"));
                     Label checksumCodeLabel = new Label();
                     checksumCodeLabel.AutoSize = true;
                     checksumCodeLabel.Location = new System.Drawing.Point(2, yMarginPos += (lineHeight + lineSpace));
-                    checksumCodeLabel.Size = new System.Drawing.Size(58, yPos);
-                    checksumCodeLabel.Text = sb2.ToString();
+                    checksumCodeLabel.Size = new System.Drawing.Size(58, labelHeight);
+                    checksumCodeLabel.Text = checksumBuilder.ToString();
                     CodePanel.Controls.Add(checksumCodeLabel);
                     settingStringTextBox.AppendText(checksumCodeLabel.Text);
                     settingStringTextBox.AppendText("\n");
 
                     PictureBox checksumCodePicture = new PictureBox();
-                    checksumCodePicture.Location = new System.Drawing.Point(2, yMarginPos += yPos);
+                    checksumCodePicture.Location = new System.Drawing.Point(2, yMarginPos += labelHeight);
                     checksumCodePicture.Size = new System.Drawing.Size(200, lineHeight);
                     img = Code128Rendering.MakeBarcodeImage(checksumCodeLabel.Text, 1, true);
                     checksumCodePicture.Image = img;
@@ -495,7 +495,7 @@ namespace MS852W_GenerateSettings
                                 kbLanguage.SelectedIndex = (settingsByte3 & 0x0F);
                             }
 
-                            StringBuilder sb = new StringBuilder();
+                            StringBuilder preambleBuilder = new StringBuilder();
                             // Every stored byte comes back as a "\XX" escape. 0xFF marks an empty
                             // slot, so it is skipped here.
                             while (count < 20)
@@ -505,10 +505,10 @@ namespace MS852W_GenerateSettings
                                     ++count;
                                     continue;
                                 }
-                                sb.Append("\\");
-                                sb.Append(settingFile[count++].ToString("X2"));
+                                preambleBuilder.Append("\\");
+                                preambleBuilder.Append(settingFile[count++].ToString("X2"));
                             }
-                            StringBuilder sb2 = new StringBuilder();
+                            StringBuilder postambleBuilder = new StringBuilder();
                             while (count < 36)
                             {
                                 if (settingFile[count].Equals((byte)0xFF))
@@ -516,22 +516,22 @@ namespace MS852W_GenerateSettings
                                     ++count;
                                     continue;
                                 }
-                                sb2.Append("\\");
-                                sb2.Append(settingFile[count++].ToString("X2"));
+                                postambleBuilder.Append("\\");
+                                postambleBuilder.Append(settingFile[count++].ToString("X2"));
                             }
-                            preambleTextBox.Text = sb.ToString();
-                            postambleTextBox.Text = sb2.ToString();
+                            preambleTextBox.Text = preambleBuilder.ToString();
+                            postambleTextBox.Text = postambleBuilder.ToString();
 
                             // Find and replace are always shown as escapes. An unused pair loads
                             // as "\FF", which scanSettings writes back as 0xFF.
-                            StringBuilder sb3 = new StringBuilder();
-                            sb3.Append("\\");
-                            sb3.Append(settingFile[count++].ToString("X2"));
-                            findTextBox.Text = sb3.ToString();
-                            StringBuilder sb4 = new StringBuilder();
-                            sb4.Append("\\");
-                            sb4.Append(settingFile[count].ToString("X2"));
-                            replaceTextBox.Text = sb4.ToString();
+                            StringBuilder findBuilder = new StringBuilder();
+                            findBuilder.Append("\\");
+                            findBuilder.Append(settingFile[count++].ToString("X2"));
+                            findTextBox.Text = findBuilder.ToString();
+                            StringBuilder replaceBuilder = new StringBuilder();
+                            replaceBuilder.Append("\\");
+                            replaceBuilder.Append(settingFile[count].ToString("X2"));
+                            replaceTextBox.Text = replaceBuilder.ToString();
 
                             settingNameTextBox.Text = System.IO.Path.GetFileName(openFileDialog1.FileName);
                         }
